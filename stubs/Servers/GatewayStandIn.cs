@@ -1,0 +1,42 @@
+// Stand-in for the payment gateway's secure token service, which can't be had here: an HTTP
+// listener on 127.0.0.1 that takes the token request form and answers "token=" with a new random
+// token, or "error=" when the username or password differs from those that it was started with.
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Web;
+
+namespace QuickWebConnector.Stubs {
+    public class GatewayStandIn {
+        readonly HttpListener _listener = new HttpListener();
+
+        public GatewayStandIn(int port, string username, string password) {
+            _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            _listener.Start();
+            new Thread(() => {
+                while (true) {
+                    var context = _listener.GetContext();
+                    var fields = HttpUtility.ParseQueryString(new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd());
+                    Console.WriteLine("gateway request: " + string.Join(", ", fields.AllKeys.Select(k => k + "=" + fields[k])));
+                    string answer = "error=Invalid username or password";
+                    if (fields["username"] == username && fields["password"] == password) {
+                        LastToken = Guid.NewGuid().ToString("N");
+                        answer = "token=" + LastToken;
+                    }
+                    Console.WriteLine("gateway answer: " + answer);
+                    byte[] bytes = Encoding.UTF8.GetBytes(answer);
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        /// <summary>
+        /// The token that the last good request was given.
+        /// </summary>
+        public string LastToken { get; private set; }
+    }
+}
