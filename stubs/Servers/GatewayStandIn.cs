@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
-using System.Web;
 
 namespace QuickWebConnector.Stubs {
     public class GatewayStandIn {
@@ -19,10 +18,13 @@ namespace QuickWebConnector.Stubs {
             new Thread(() => {
                 while (true) {
                     var context = _listener.GetContext();
-                    var fields = HttpUtility.ParseQueryString(new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd());
-                    Console.WriteLine("gateway request: " + string.Join(", ", fields.AllKeys.Select(k => k + "=" + fields[k])));
+                    // Parsed by hand: System.Web's parser would swap Mono's configuration for a web one
+                    // and hide the host's connection string.
+                    var fields = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd().Split('&')
+                        .Select(f => f.Split(new[] { '=' }, 2)).ToDictionary(f => Uri.UnescapeDataString(f[0]), f => Uri.UnescapeDataString(f.Last()));
+                    Console.WriteLine("gateway request: " + string.Join(", ", fields.Select(f => f.Key + "=" + f.Value)));
                     string answer = "error=Invalid username or password";
-                    if (fields["username"] == username && fields["password"] == password) {
+                    if (fields.TryGetValue("username", out var user) && user == username && fields.TryGetValue("password", out var pass) && pass == password) {
                         LastToken = Guid.NewGuid().ToString("N");
                         answer = "token=" + LastToken;
                     }

@@ -3,7 +3,7 @@ using System;
 using System.Threading;
 
 namespace QuickWebConnector.Stubs {
-    public static class Program {
+    static class Program {
         public static int Main(string[] args) {
             if (args.Length != 4) {
                 Console.Error.WriteLine("usage: Servers.exe SQL_PORT GATEWAY_PORT GATEWAY_USERNAME GATEWAY_PASSWORD");

@@ -248,7 +248,7 @@ namespace QuickWebConnector.Stubs {
         }
 
         static void Print(string what, Dictionary<string, object> row) {
-            Console.WriteLine("sql row " + what + ": " + string.Join(", ", row.Select(c => c.Key + "=" + (c.Value ?? "NULL"))));
+            Console.WriteLine("sql row " + what + ": " + string.Join(", ", row.Select(c => c.Key + "=" + (c.Value ?? "NULL").ToString().Replace("\n", "\\n"))));
         }
 
         static byte[] Tokens(Action<BinaryWriter> write) {

@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Intelledox.Controller;
+using Intelledox.Extension.Action;
+using Intelledox.Model;
+using QuickWebConnector.Example;
+using QuickWebConnector.Stubs;
+using Xunit;
+
+namespace QuickWebConnector.Tests {
+    public class CreatePaymentTests {
+        // The SQL Server stand-in's port is the one in App.config's connection string.
+        static readonly SqlServerStandIn Sql = new SqlServerStandIn(14331);
+        static readonly GatewayStandIn Gateway = new GatewayStandIn(18081, "merchant", "secret");
+
+        readonly ActionConnector _action = Program.CreateExtension<ActionConnector>();
+
+        /// <summary>
+        /// Good input: the environment values in the business unit's connector settings, the
+        /// payment values as action inputs, and one .txt document.
+        /// </summary>
+        ActionProperties NewPayment() {
+            var properties = new ActionProperties { Context = Program.NewContext(3, _action.ExtensionIdentity.Id, false) };
+            var settings = new Dictionary<string, string> {
+                ["Secure Token Request Url"] = "http://127.0.0.1:18081/token", ["Hand-off Url"] = "http://127.0.0.1:18081/handoff/",
+                ["Username"] = "merchant", ["Password"] = "secret", ["Supplier Business Code"] = "SUP1", ["Community Code"] = "COMM1",
+                ["Return Url"] = "https://forms.test/return", ["Server Return Url"] = "https://forms.test/server/",
+                ["Error Email To Address"] = "errors@forms.test", ["Whitelist Ip Address"] = "127.0.0.1"
+            };
+            foreach (var setting in settings) {
+                Program.SetSetting(properties.Context.BusinessUnitGuid, setting.Key, setting.Value);
+            }
+            SetInput(properties, "Principal Amount", "12.50");
+            SetInput(properties, "Payment Reference", "INV-7");
+            SetInput(properties, "Customer Reference Number", "C-100");
+            SetInput(properties, "Portal [True/False]", "True");
+            SetInput(properties, "Portal Save [True/False]", "False");
+            properties.Documents.Add(Text(".txt", "{\"invoice\":7}"));
+            return properties;
+        }
+
+        void SetInput(ActionProperties properties, string name, string value) {
+            properties.ActionInputs.Add(new RoutingOption { ElementTypeId = _action.GetAvailableInputs().Single(i => i.Name == name).Id, OutputValue = value });
+        }
+
+        static Document Text(string extension, string text) {
+            return new Document { Extension = extension, Content = Encoding.UTF8.GetBytes(text) };
+        }
+
+        string WriteHtml(ActionProperties properties) {
+            var html = new StringWriter();
+            _action.WriteHtml(properties, html);
+            return html.ToString();
+        }
+
+        static Dictionary<string, object> TokenRow() {
+            lock (Sql.Rows) {
+                return Sql.Rows.Single(r => Gateway.LastToken.Equals(r["QuickWebSingleUseToken"]));
+            }
+        }
+
+        [Fact]
+        public void GetAvailableInputsListsTheActionInputs() {
+            var inputs = _action.GetAvailableInputs();
+            Assert.Equal(new[] { "Currency Code", "Principal Amount", "Payment Reference", "Customer Reference Number", "Cancel Url",
+                "Account Type", "Register Payment Account [True/False]", "Custom Field [1 per line]", "Secure Token Request Url",
+                "Hand-off Url", "Username", "Password", "Supplier Business Code", "Community Code", "Error Email To Address",
+                "Return Url", "Server Return Url", "Proxy Host", "Proxy Port", "Portal [True/False]", "Portal Save [True/False]",
+                "Cancel Redirect Page", "Whitelist Ip Address", "AutoSave [True/False]" }, inputs.Select(i => i.Name));
+            Assert.Equal(24, inputs.Select(i => i.Id).Distinct().Count());
+            Assert.Equal(new Guid("2DE85B3F-D6B4-48C8-BEE4-F7462BFD7C6C"), inputs[1].Id);
+        }
+
+        [Fact]
+        public void GoodInputRecordsThePaymentAndRedirectsToTheGateway() {
+            var properties = NewPayment();
+            string html = WriteHtml(properties);
+
+            var row = TokenRow();
+            var requestId = (Guid)row["RequestPaymentId"];
+            Assert.Equal("<style type=\"text/css\">body{display:none;}</style><script>window.location="
+                + "'http://127.0.0.1:18081/handoff?communityCode=COMM1\\u0026token=" + Gateway.LastToken + "'</script>", html);
+            Assert.Equal("C-100", row["CustomerReferenceNumber"]);
+            Assert.Equal(12.50m.ToString(), row["PrincipalAmount"]);
+            Assert.Equal("INV-7", row["PaymentReference"]);
+            Assert.Equal(true, row["Portal"]);
+            Assert.Equal(false, row["PortalSave"]);
+            Assert.Equal("{\"invoice\":7}", row["JSON"]);
+            Assert.Null(row["Error"]);
+            Assert.Equal(properties.Context.Wizard.Variables.RunId, row["RunID"]);
+            Assert.Equal("returnUrl=https://forms.test/return&supplierBusinessCode=SUP1&serverReturnUrl=https://forms.test/server/"
+                + "&customRequestPaymentId=" + requestId + "&principalAmount=" + 12.50m + "&paymentReference=INV-7&customerReferenceNumber=C-100"
+                + "&cancelUrl=https://forms.test/server/?cancel=" + requestId + "&errorEmailToAddress=errors@forms.test", row["Request"]);
+            var answerFile = AnswerFileController.GetAnswerFile((Guid)row["AnswerFileGuid"],
+                BusinessUnitController.GetBusinessUnit(properties.Context.BusinessUnitGuid).TenantKey);
+            Assert.True(answerFile.InProgress);
+            Assert.Empty(properties.Messages);
+        }
+
+        [Fact]
+        public void ActionValuesWinOverConnectorSettingsAndEmptyOnesFallBack() {
+            var properties = NewPayment();
+            Program.SetSetting(properties.Context.BusinessUnitGuid, "Username", "someone-else");
+            SetInput(properties, "Username", "merchant");
+            SetInput(properties, "Password", "");
+            SetInput(properties, "Community Code", "ACTION-COMM");
+            string html = WriteHtml(properties);
+
+            Assert.Contains("?communityCode=ACTION-COMM\\u0026token=" + Gateway.LastToken + "'", html);
+            Assert.Contains("&supplierBusinessCode=SUP1&", (string)TokenRow()["Request"]);
+        }
+
+        [Fact]
+        public void EachFailureIsRecordedAgainstTheRequestShownAndLogged() {
+            var cases = new List<Tuple<Action<ActionProperties>, string>> {
+                Tuple.Create<Action<ActionProperties>, string>(p => {
+                    Program.SetSetting(p.Context.BusinessUnitGuid, "Supplier Business Code", "");
+                    Program.SetSetting(p.Context.BusinessUnitGuid, "Whitelist Ip Address", "");
+                }, "No QuickWeb Supplier Business Code provided, check Connector Settings in Manage or Action Settings in Design."),
+                Tuple.Create<Action<ActionProperties>, string>(p => Program.SetSetting(p.Context.BusinessUnitGuid, "Password", "wrong"),
+                    "Token error: 'Invalid username or password'"),
+                Tuple.Create<Action<ActionProperties>, string>(p => p.Documents[0] = Text(".json", "{}"),
+                    "Connector supports \".txt\" document format only."),
+                Tuple.Create<Action<ActionProperties>, string>(p => p.Documents.Add(Text(".TXT", "{}")),
+                    "Connector must receive exactly one .txt document. Documents found: 2"),
+                Tuple.Create<Action<ActionProperties>, string>(p => SetInput(p, "Principal Amount", "twelve"),
+                    "Invalid Principal Amount: 'twelve'"),
+                Tuple.Create<Action<ActionProperties>, string>(p => SetInput(p, "Portal [True/False]", "yes"),
+                    "Invalid Portal 'yes'"),
+                Tuple.Create<Action<ActionProperties>, string>(p => p.Context.Wizard.UserGuid = new Guid("99999999-9999-9999-9999-999999999999"),
+                    "Guest user not supported."),
+                Tuple.Create<Action<ActionProperties>, string>(p => p.Context.Wizard.WizardModel.Workflow.HasWorkflow = true,
+                    "QuickWeb Connector does not support Workflow.")
+            };
+            foreach (var failure in cases) {
+                var properties = NewPayment();
+                failure.Item1(properties);
+                Assert.Equal("", WriteHtml(properties));
+
+                string logEntry = EventLogController.Entries.Last();
+                Assert.StartsWith("Error: QuickWeb Create Payment UI Error: " + failure.Item2 + " - RequestPaymentId ", logEntry);
+                Assert.Equal(new[] { "QuickWeb Create Payment UI Error: " + failure.Item2 }, properties.Messages);
+                var row = Sql.FindRow(new Guid(logEntry.Substring(logEntry.Length - 36)));
+                Assert.Equal(failure.Item2, row["Error"]);
+            }
+        }
+    }
+}
