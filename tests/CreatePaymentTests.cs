@@ -16,6 +16,9 @@ namespace QuickWebConnector.Tests {
         static readonly SqlServerStandIn Sql = new SqlServerStandIn(14331);
         static readonly GatewayStandIn Gateway = new GatewayStandIn(18081, "merchant", "secret");
 
+        // Over 4000 characters, so SqlClient sends it as a PLP value.
+        static readonly string Json = "{\"invoice\":\"" + new string('7', 4500) + "\"}";
+
         readonly ActionConnector _action = Program.CreateExtension<ActionConnector>();
 
         /// <summary>
@@ -38,7 +41,7 @@ namespace QuickWebConnector.Tests {
             SetInput(properties, "Customer Reference Number", "C-100");
             SetInput(properties, "Portal [True/False]", "True");
             SetInput(properties, "Portal Save [True/False]", "False");
-            properties.Documents.Add(Text(".txt", "{\"invoice\":7}"));
+            properties.Documents.Add(Text(".txt", Json));
             return properties;
         }
 
@@ -88,7 +91,7 @@ namespace QuickWebConnector.Tests {
             Assert.Equal("INV-7", row["PaymentReference"]);
             Assert.Equal(true, row["Portal"]);
             Assert.Equal(false, row["PortalSave"]);
-            Assert.Equal("{\"invoice\":7}", row["JSON"]);
+            Assert.Equal(Json, row["JSON"]);
             Assert.Null(row["Error"]);
             Assert.Equal(properties.Context.Wizard.Variables.RunId, row["RunID"]);
             Assert.Equal("returnUrl=https://forms.test/return&supplierBusinessCode=SUP1&serverReturnUrl=https://forms.test/server/"
