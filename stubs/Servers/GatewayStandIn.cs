@@ -2,6 +2,7 @@
 // listener on 127.0.0.1 that takes the token request form and answers "token=" with a new random
 // token, or "error=" when the username or password differs from those that it was started with.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -20,8 +21,10 @@ namespace QuickWebConnector.Stubs {
                     var context = _listener.GetContext();
                     // Parsed by hand: System.Web's parser would swap Mono's configuration for a web one
                     // and hide the host's connection string.
-                    var fields = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd().Split('&')
-                        .Select(f => f.Split(new[] { '=' }, 2)).ToDictionary(f => Uri.UnescapeDataString(f[0]), f => Uri.UnescapeDataString(f.Last()));
+                    var fields = new Dictionary<string, string>();
+                    foreach (var field in new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd().Split('&').Select(f => f.Split(new[] { '=' }, 2))) {
+                        fields[Uri.UnescapeDataString(field[0])] = Uri.UnescapeDataString(field.Last());
+                    }
                     Console.WriteLine("gateway request: " + string.Join(", ", fields.Select(f => f.Key + "=" + f.Value)));
                     string answer = "error=Invalid username or password";
                     if (fields.TryGetValue("username", out var user) && user == username && fields.TryGetValue("password", out var pass) && pass == password) {
