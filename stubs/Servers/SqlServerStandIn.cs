@@ -95,21 +95,19 @@ namespace QuickWebConnector.Stubs {
         /// </summary>
         static void Send(Stream stream, byte[] body) {
             byte packetId = 1;
-            for (int offset = 0; offset < body.Length || offset == 0; offset += 4088) {
+            int offset = 0;
+            do {
                 int length = Math.Min(4088, body.Length - offset);
-                bool last = offset + length >= body.Length;
                 byte[] packet = new byte[length + 8];
                 packet[0] = 0x04;
-                packet[1] = (byte)(last ? 0x01 : 0x00);
+                packet[1] = (byte)(offset + length == body.Length ? 0x01 : 0x00);
                 packet[2] = (byte)((length + 8) >> 8);
                 packet[3] = (byte)(length + 8);
                 packet[6] = packetId++;
                 Array.Copy(body, offset, packet, 8, length);
                 stream.Write(packet, 0, packet.Length);
-                if (last) {
-                    break;
-                }
-            }
+                offset += length;
+            } while (offset < body.Length);
         }
 
         /// <summary>
