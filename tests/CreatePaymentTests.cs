@@ -12,14 +12,23 @@ using Xunit;
 
 namespace QuickWebConnector.Tests {
     public class CreatePaymentTests {
-        // The SQL Server stand-in's port is the one in App.config's connection string.
-        static readonly SqlServerStandIn Sql = new SqlServerStandIn(14331);
-        static readonly GatewayStandIn Gateway = new GatewayStandIn(18081, "merchant", "secret");
+        static readonly SqlServerStandIn Sql;
+        static readonly GatewayStandIn Gateway;
 
         // Over 4000 characters, so SqlClient sends it as a PLP value.
         static readonly string Json = "{\"invoice\":\"" + new string('7', 4500) + "\"}";
 
         readonly ActionConnector _action = Program.CreateExtension<ActionConnector>();
+
+        /// <summary>
+        /// An explicit static constructor, so both stand-ins are listening before the first test
+        /// instance is made, not only once a test reads them. The SQL Server stand-in's port is
+        /// the one in App.config's connection string.
+        /// </summary>
+        static CreatePaymentTests() {
+            Sql = new SqlServerStandIn(14331);
+            Gateway = new GatewayStandIn(18081, "merchant", "secret");
+        }
 
         /// <summary>
         /// Good input: the environment values in the business unit's connector settings, the

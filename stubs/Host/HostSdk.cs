@@ -148,7 +148,7 @@ namespace Intelledox.Extension {
     }
 
     public abstract class ExtensionProperties {
-        public ExtensionContext Context { get; set; } = new ExtensionContext();
+        public ExtensionContext Context { get; set; }
     }
 }
 
