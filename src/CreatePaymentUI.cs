@@ -201,8 +201,8 @@ namespace QuickWebConnector {
         /// succeeded.
         /// </summary>
         public override void WriteHtml(ActionProperties properties, TextWriter writer) {
-            // This one id is used as the stored request key, as the cancel query value, as the
-            // default payment reference and in log lines, so it must be created once per call.
+            // This one id is used as the stored request key, as the default cancel query value, as
+            // the default payment reference and in log lines, so it must be created once per call.
             Guid _reqPaymentId = Guid.NewGuid();
 
             try {
@@ -433,7 +433,11 @@ namespace QuickWebConnector {
                 }
 
                 GlobalOptionsController.GetProduceUrl(properties.Context.BusinessUnitGuid, false);
-                request.CancelUrl = serverReturnUrl.TrimEnd('/') + string.Format("/?cancel={0}", _reqPaymentId.ToString());
+                // Without a Cancel Url input, the gateway cancels back to the server return url
+                // with the request id.
+                if (string.IsNullOrEmpty(request.CancelUrl)) {
+                    request.CancelUrl = serverReturnUrl.TrimEnd('/') + string.Format("/?cancel={0}", _reqPaymentId.ToString());
+                }
 
                 // The parameter string is both sent to the gateway and stored as @Request.
                 parametersRequest = Utility.BuildParametersRequest(request, _reqPaymentId.ToString(), supplierBusinessCode, returnUrl, serverReturnUrl);
@@ -517,22 +521,26 @@ namespace QuickWebConnector {
                 writer.Write("</script>");
             }
             catch (Exception ex) {
-                // Opens a fresh connection, so a failure here, such as a database outage, throws
-                // out of the catch and skips both the user message and the log entry.
-                using (SqlConnection connection = new SqlConnection(ConfigurationManager.ConnectionStrings["ConnectionString"].ConnectionString.Replace("Provider=SQLOLEDB.1;", ""))) {
-                    connection.Open();
-                    // A Guid's string is never empty, so this branch always runs, even when no
-                    // payment row was inserted before the failure.
-                    if (!string.IsNullOrEmpty(_reqPaymentId.ToString())) {
-                        SqlCommand _updateCommand = new SqlCommand {
-                            Connection = connection,
-                            CommandText = "spQuickWeb_SetProcessingError",
-                            CommandType = CommandType.StoredProcedure
-                        };
-                        _updateCommand.Parameters.AddWithValue("@RequestPaymentId", _reqPaymentId.ToString());
-                        _updateCommand.Parameters.AddWithValue("@Error", ex.Message);
-                        _updateCommand.ExecuteNonQuery();
+                // Opens a fresh connection. When the database can't be reached, the failure is
+                // still shown to the user and logged.
+                try {
+                    using (SqlConnection connection = new SqlConnection(ConfigurationManager.ConnectionStrings["ConnectionString"].ConnectionString.Replace("Provider=SQLOLEDB.1;", ""))) {
+                        connection.Open();
+                        // A Guid's string is never empty, so this branch always runs, even when no
+                        // payment row was inserted before the failure.
+                        if (!string.IsNullOrEmpty(_reqPaymentId.ToString())) {
+                            SqlCommand _updateCommand = new SqlCommand {
+                                Connection = connection,
+                                CommandText = "spQuickWeb_SetProcessingError",
+                                CommandType = CommandType.StoredProcedure
+                            };
+                            _updateCommand.Parameters.AddWithValue("@RequestPaymentId", _reqPaymentId.ToString());
+                            _updateCommand.Parameters.AddWithValue("@Error", ex.Message);
+                            _updateCommand.ExecuteNonQuery();
+                        }
                     }
+                }
+                catch (SqlException) {
                 }
 
                 properties.AddMessage(ex.Message, "QuickWeb Create Payment UI Error");

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
 using Intelledox.Controller;
 using Intelledox.Extension.Action;
@@ -27,7 +29,7 @@ namespace QuickWebConnector.Tests {
         /// </summary>
         static CreatePaymentTests() {
             Sql = new SqlServerStandIn(14331);
-            Gateway = new GatewayStandIn(18081, "merchant", "secret");
+            Gateway = new GatewayStandIn(18081, "merchant", "pa+ss&wo%rd");
         }
 
         /// <summary>
@@ -38,7 +40,7 @@ namespace QuickWebConnector.Tests {
             var properties = new ActionProperties { Context = Program.NewContext(3, _action.ExtensionIdentity.Id, false) };
             var settings = new Dictionary<string, string> {
                 ["Secure Token Request Url"] = "http://127.0.0.1:18081/token", ["Hand-off Url"] = "http://127.0.0.1:18081/handoff/",
-                ["Username"] = "merchant", ["Password"] = "secret", ["Supplier Business Code"] = "SUP1", ["Community Code"] = "COMM1",
+                ["Username"] = "merchant", ["Password"] = "pa+ss&wo%rd", ["Supplier Business Code"] = "SUP1", ["Community Code"] = "COMM1",
                 ["Return Url"] = "https://forms.test/return", ["Server Return Url"] = "https://forms.test/server/",
                 ["Error Email To Address"] = "errors@forms.test", ["Whitelist Ip Address"] = "127.0.0.1"
             };
@@ -46,7 +48,7 @@ namespace QuickWebConnector.Tests {
                 Program.SetSetting(properties.Context.BusinessUnitGuid, setting.Key, setting.Value);
             }
             SetInput(properties, "Principal Amount", "12.50");
-            SetInput(properties, "Payment Reference", "INV-7");
+            SetInput(properties, "Payment Reference", "INV-7 & 8");
             SetInput(properties, "Customer Reference Number", "C-100");
             SetInput(properties, "Portal [True/False]", "True");
             SetInput(properties, "Portal Save [True/False]", "False");
@@ -97,15 +99,16 @@ namespace QuickWebConnector.Tests {
                 + "'http://127.0.0.1:18081/handoff?communityCode=COMM1\\u0026token=" + Gateway.LastToken + "'</script>", html);
             Assert.Equal("C-100", row["CustomerReferenceNumber"]);
             Assert.Equal(12.50m.ToString(), row["PrincipalAmount"]);
-            Assert.Equal("INV-7", row["PaymentReference"]);
+            Assert.Equal("INV-7 & 8", row["PaymentReference"]);
             Assert.Equal(true, row["Portal"]);
             Assert.Equal(false, row["PortalSave"]);
             Assert.Equal(Json, row["JSON"]);
             Assert.Null(row["Error"]);
             Assert.Equal(properties.Context.Wizard.Variables.RunId, row["RunID"]);
-            Assert.Equal("returnUrl=https://forms.test/return&supplierBusinessCode=SUP1&serverReturnUrl=https://forms.test/server/"
-                + "&customRequestPaymentId=" + requestId + "&principalAmount=" + 12.50m + "&paymentReference=INV-7&customerReferenceNumber=C-100"
-                + "&cancelUrl=https://forms.test/server/?cancel=" + requestId + "&errorEmailToAddress=errors@forms.test", row["Request"]);
+            Assert.Equal("returnUrl=https%3A%2F%2Fforms.test%2Freturn&supplierBusinessCode=SUP1&serverReturnUrl=https%3A%2F%2Fforms.test%2Fserver%2F"
+                + "&customRequestPaymentId=" + requestId + "&principalAmount=12.50&paymentReference=INV-7%20%26%208&customerReferenceNumber=C-100"
+                + "&cancelUrl=https%3A%2F%2Fforms.test%2Fserver%2F%3Fcancel%3D" + requestId + "&errorEmailToAddress=errors%40forms.test", row["Request"]);
+            Assert.False(ServicePointManager.SecurityProtocol.HasFlag(SecurityProtocolType.Ssl3));
             var answerFile = AnswerFileController.GetAnswerFile((Guid)row["AnswerFileGuid"],
                 BusinessUnitController.GetBusinessUnit(properties.Context.BusinessUnitGuid).TenantKey);
             Assert.True(answerFile.InProgress);
@@ -123,6 +126,22 @@ namespace QuickWebConnector.Tests {
 
             Assert.Contains("?communityCode=ACTION-COMM\\u0026token=" + Gateway.LastToken + "'", html);
             Assert.Contains("&supplierBusinessCode=SUP1&", (string)TokenRow()["Request"]);
+        }
+
+        [Fact]
+        public void ADatabaseOutageIsStillShownAndLogged() {
+            var properties = NewPayment();
+            Sql.Unreachable = true;
+            try {
+                Assert.Equal("", WriteHtml(properties));
+            }
+            finally {
+                Sql.Unreachable = false;
+                // The pool still holds the connections that the outage dropped.
+                SqlConnection.ClearAllPools();
+            }
+            Assert.StartsWith("QuickWeb Create Payment UI Error: ", properties.Messages.Single());
+            Assert.StartsWith("Error: " + properties.Messages[0] + " - RequestPaymentId ", EventLogController.Entries.Last());
         }
 
         [Fact]

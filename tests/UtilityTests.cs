@@ -54,7 +54,7 @@ namespace QuickWebConnector.Tests {
                 CustomerReferenceNumber = "C-1",
                 CustomField = "colour = red\r\n\nsize=L"
             };
-            Assert.Equal("returnUrl=https://r&supplierBusinessCode=SUP&serverReturnUrl=https://s&customRequestPaymentId=ID"
+            Assert.Equal("returnUrl=https%3A%2F%2Fr&supplierBusinessCode=SUP&serverReturnUrl=https%3A%2F%2Fs&customRequestPaymentId=ID"
                 + "&principalAmount=12.5&customerReferenceNumber=C-1&colour=red&size=L",
                 Utility.BuildParametersRequest(request, "ID", "SUP", "https://r", "https://s"));
         }

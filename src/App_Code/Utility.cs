@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Globalization;
 using System.Net;
 using System.Web;
 using Intelledox.QAWizard;
@@ -17,67 +18,67 @@ namespace QuickWebConnector.App_Code
             StringBuilder sb = new StringBuilder();
 
             sb.Append("returnUrl=");
-            sb.Append(returnUrl);
+            sb.Append(Uri.EscapeDataString(returnUrl));
 
             sb.Append("&supplierBusinessCode=");
-            sb.Append(supplierBusinessCode);
+            sb.Append(Uri.EscapeDataString(supplierBusinessCode));
 
             sb.Append("&serverReturnUrl=");
-            sb.Append(serverReturnUrl);
+            sb.Append(Uri.EscapeDataString(serverReturnUrl));
 
             sb.Append("&customRequestPaymentId=");
             sb.Append(requestPaymentId);
 
             if (!string.IsNullOrEmpty(createPaymentRequest.CurrencyCode))
             {
-                sb.Append("&currencyCode=" + createPaymentRequest.CurrencyCode);
+                sb.Append("&currencyCode=" + Uri.EscapeDataString(createPaymentRequest.CurrencyCode));
             }
 
             if (!string.IsNullOrEmpty(createPaymentRequest.PrincipalAmount.ToString()))
             {
-                if (createPaymentRequest.PrincipalAmount.ToString() != "0")
+                if (createPaymentRequest.PrincipalAmount != 0)
                 {
-                    sb.Append("&principalAmount=" + createPaymentRequest.PrincipalAmount.ToString());
+                    sb.Append("&principalAmount=" + createPaymentRequest.PrincipalAmount.ToString(CultureInfo.InvariantCulture));
                 }
             }
 
             if (!string.IsNullOrEmpty(createPaymentRequest.PaymentReference))
             {
-                sb.Append("&paymentReference=" + createPaymentRequest.PaymentReference);
+                sb.Append("&paymentReference=" + Uri.EscapeDataString(createPaymentRequest.PaymentReference));
             }
 
             if (!string.IsNullOrEmpty(createPaymentRequest.CustomerReferenceNumber))
             {
-                sb.Append("&customerReferenceNumber=" + createPaymentRequest.CustomerReferenceNumber);
+                sb.Append("&customerReferenceNumber=" + Uri.EscapeDataString(createPaymentRequest.CustomerReferenceNumber));
             }
 
             if (!string.IsNullOrEmpty(createPaymentRequest.CancelUrl))
             {
-                sb.Append("&cancelUrl=" + createPaymentRequest.CancelUrl);
+                sb.Append("&cancelUrl=" + Uri.EscapeDataString(createPaymentRequest.CancelUrl));
             }
 
 
             if (!string.IsNullOrEmpty(createPaymentRequest.ErrorEmailToAddress))
             {
-                sb.Append("&errorEmailToAddress=" + createPaymentRequest.ErrorEmailToAddress);
+                sb.Append("&errorEmailToAddress=" + Uri.EscapeDataString(createPaymentRequest.ErrorEmailToAddress));
             }
 
 
             if (!string.IsNullOrEmpty(createPaymentRequest.AccountType))
             {
-                sb.Append("&accountType=" + createPaymentRequest.AccountType);
+                sb.Append("&accountType=" + Uri.EscapeDataString(createPaymentRequest.AccountType));
             }
 
             if (!string.IsNullOrEmpty(createPaymentRequest.RegisterPaymentAccount))
             {
-                sb.Append("&registerPaymentAccount=" + createPaymentRequest.RegisterPaymentAccount);
+                sb.Append("&registerPaymentAccount=" + Uri.EscapeDataString(createPaymentRequest.RegisterPaymentAccount));
             }
 
             if (!string.IsNullOrEmpty(createPaymentRequest.CustomField))
             {
                 foreach (var sParam in EvaluateParameters(createPaymentRequest.CustomField))
                 {
-                    sb.Append("&" + sParam.Key + "=" + sParam.Value);
+                    sb.Append("&" + Uri.EscapeDataString(sParam.Key) + "=" + Uri.EscapeDataString(sParam.Value));
                 }
             }
 
@@ -87,7 +88,7 @@ namespace QuickWebConnector.App_Code
         public static string MakePaymentRequest(string secureTokenRequestUrl, string baseHandOffUrl, string communityCode, string tokenRequest, string proxyHost, string proxyPort, string username, string password, out string singleUseToken)
         {
             ServicePointManager.Expect100Continue = true;
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             HttpWebRequest webRequest = (HttpWebRequest)HttpWebRequest.Create(secureTokenRequestUrl.TrimEnd('/'));
             webRequest.KeepAlive = false;
@@ -95,7 +96,7 @@ namespace QuickWebConnector.App_Code
             webRequest.Timeout = 60 * 1000;
             webRequest.ContentType = "application/x-www-form-urlencoded; charset=" + Encoding.UTF8.WebName;
 
-            tokenRequest = tokenRequest + "&username=" + username + "&password=" + password;
+            tokenRequest = tokenRequest + "&username=" + Uri.EscapeDataString(username) + "&password=" + Uri.EscapeDataString(password);
 
             byte[] bytes = Encoding.UTF8.GetBytes(tokenRequest);
 
@@ -145,11 +146,11 @@ namespace QuickWebConnector.App_Code
 
             foreach (var sParam in processedParams.Split(new string[] { "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries))
             {
-                if (!string.IsNullOrEmpty(sParam))
+                if (!string.IsNullOrEmpty(sParam) && sParam.Contains('='))
                 {
                     string paramKey = sParam.Substring(0, sParam.IndexOf('=')).Trim();
                     string paramValue = sParam.Substring(sParam.IndexOf('=') + 1, sParam.Length - sParam.IndexOf('=') - 1).Trim();
-                    parameters.Add(paramKey, paramValue);
+                    parameters[paramKey] = paramValue;
                 }
             }
 
@@ -165,7 +166,7 @@ namespace QuickWebConnector.App_Code
             {
                 ip = System.Web.HttpContext.Current.Request.ServerVariables["REMOTE_ADDR"];
             }
-            else if (ip.Contains(':'))
+            else if (ip.Split(':').Length == 2)
             {
                 ip = ip.Split(':')[0];
             }

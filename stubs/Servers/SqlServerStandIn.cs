@@ -1,7 +1,7 @@
 // Stand-in for SQL Server, which can't be had here: a TDS listener on 127.0.0.1 that accepts the
 // login and runs the two stored procedures of src/QuickWebSchema.sql on an in-memory table, as
 // that schema does. Any other procedure is answered with error 2812. It prints each row that it
-// writes or changes as one line.
+// writes or changes as one line. While Unreachable is set, it drops each connection, as an outage.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,6 +24,8 @@ namespace QuickWebConnector.Stubs {
         /// The payment request table: one row a request, column name to value (null for NULL).
         /// </summary>
         public List<Dictionary<string, object>> Rows { get; } = new List<Dictionary<string, object>>();
+
+        public bool Unreachable { get; set; }
 
         public SqlServerStandIn(int port) {
             _listener = new TcpListener(IPAddress.Loopback, port);
@@ -49,7 +51,10 @@ namespace QuickWebConnector.Stubs {
                     while (true) {
                         byte[] body;
                         byte type = ReadMessage(stream, out body);
-                        if (type == 0x12) {
+                        if (Unreachable) {
+                            return;
+                        }
+                        else if (type == 0x12) {
                             Send(stream, PreLogin());
                         }
                         else if (type == 0x10) {
