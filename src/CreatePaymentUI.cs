@@ -442,7 +442,7 @@ namespace QuickWebConnector {
                 // The parameter string is both sent to the gateway and stored as @Request.
                 parametersRequest = Utility.BuildParametersRequest(request, _reqPaymentId.ToString(), supplierBusinessCode, returnUrl, serverReturnUrl);
                 createPaymentUrl = Utility.MakePaymentRequest(secureTokenRequestUrl, handoffUrl, communityCode, parametersRequest,
-                    (proxyHost), (proxyPort), username, password, out secureTokenResult);
+                    proxyHost, proxyPort, username, password, out secureTokenResult);
 
                 // A missing token stops the process before any payment row is written, and the
                 // error handler records the failure against the request id.
