@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
-using System.Runtime.Remoting.Contexts;
 using System.Web;
 using Intelledox.Controller;
 using Intelledox.Model;
