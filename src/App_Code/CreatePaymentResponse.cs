@@ -9,7 +9,7 @@ namespace QuickWebConnector.App_Code
         private string _ResponseDescription;
         private string _SummaryCode;
         private string _SummaryDescription;
-        private string _CreatedDate;
+        private string _CreatedDateTime;
         private string _SettlementDate;
         private string _CardHolderName;
         private string _CardScheme;
@@ -52,8 +52,8 @@ namespace QuickWebConnector.App_Code
 
         public string CreatedDateTime
         {
-            get { return _CreatedDate; }
-            set { _CreatedDate = value; }
+            get { return _CreatedDateTime; }
+            set { _CreatedDateTime = value; }
         }
 
         public string SettlementDate
